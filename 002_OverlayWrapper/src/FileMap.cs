@@ -28,6 +28,8 @@ namespace OverlayWrapper
             if (map == IntPtr.Zero)
                 throw new ArgumentException("Unable to access file map", "map");
 
+            m_Name = name;
+            m_Size = size;
             m_Map = map;
 
             // A size of 0 maps the whole mapping, which is why Open can pass 0 without knowing the
