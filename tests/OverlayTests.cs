@@ -51,6 +51,11 @@ namespace OverlayMgr.Tests
             Overlay.Uninstall();
             Assert.False(Overlay.Hooked);
             Assert.Throws<ArgumentException>(() => FileMap.Open("ATITRAY_NOBODY"));
+
+            FileMap cbt = FileMap.Create("ATITRAY_CBT", 512);
+            Assert.Equal("ATITRAY_CBT", cbt.Name);
+            Assert.Equal(512, cbt.Size);
+            cbt.Close();
         }
 
         [Fact]

@@ -67,6 +67,7 @@ namespace TimePlugin
             Settings s = new Settings(this);
 
             s.ShowDialog();
+            s.Dispose();
         }
 
         private bool active = false;

@@ -87,9 +87,12 @@ namespace OverlayWrapper
         /// </summary>
         public void Close()
         {
-            // Only the view is unmapped; the mapping handle in m_Map remains open.
+            // The view is unmapped. A map from Open (size 0) also closes its handle; one from
+            // Create keeps it open, which keeps the named object alive for later Open calls.
             if (m_View != IntPtr.Zero)
                 NativeMethods.UnmapViewOfFile(m_View);
+            if (m_Size == 0)
+                NativeMethods.CloseHandle(m_Map);
         }
 
         /// <summary>

@@ -181,7 +181,7 @@ namespace OverlayWrapper
         {
             // Writes the settings with BinaryFormatter, so only the types SettingsBinder accepts
             // can be read back by LoadData.
-            using (FileStream fs = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write))
+            using (FileStream fs = new FileStream(file, FileMode.Create, FileAccess.Write))
             {
                 new BinaryFormatter().Serialize(fs, m_Data);
             }
