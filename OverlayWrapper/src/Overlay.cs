@@ -58,7 +58,7 @@ namespace OverlayWrapper
             osd.WriteBytes(0, new byte[4]);
             // Enum values are cast to Int32 so each takes exactly one 4-byte slot.
             osd.WriteBytes(4, BitConverter.GetBytes((Int32) m_Data.Position));
-            osd.WriteBytes(8, B(m_Data.Enabled));
+            osd.WriteBytes(8, BoolToInt32Bytes(m_Data.Enabled));
             // eItems is a flags value, so any combination of bits is written as one 32-bit mask.
             osd.WriteBytes(12, BitConverter.GetBytes((Int32) m_Data.Items));
             osd.WriteBytes(16, BitConverter.GetBytes(10));
@@ -71,8 +71,8 @@ namespace OverlayWrapper
             osd.WriteBytes(44, new byte[4]);
             osd.WriteBytes(48, new byte[4]);
             osd.WriteBytes(52, new byte[4]);
-            // BitConverter.GetBytes(bool) returns one byte, unlike B, which returns four, so this
-            // writes only the first byte of the slot.
+            // BitConverter.GetBytes(bool) returns one byte, unlike BoolToInt32Bytes, which returns
+            // four, so this writes only the first byte of the slot.
             osd.WriteBytes(56, BitConverter.GetBytes(m_Data.FPSChangeColor));
             osd.WriteBytes(60, BitConverter.GetBytes(m_Data.DisableInOverlays));
             // This slot holds the inverse of ShowFPS: true here means the FPS counter is hidden.
@@ -125,10 +125,10 @@ namespace OverlayWrapper
             // Negative values pass through unchanged.
             smem.WriteBytes(0, BitConverter.GetBytes(m_Data.GPUClock));
             smem.WriteBytes(4, BitConverter.GetBytes(m_Data.MemClock));
-            // These three slots are always set to 1 through B, whatever the settings hold.
-            smem.WriteBytes(8, B(true));
-            smem.WriteBytes(12, B(true));
-            smem.WriteBytes(16, B(true));
+            // These three slots are always set to 1, whatever the settings hold.
+            smem.WriteBytes(8, BoolToInt32Bytes(true));
+            smem.WriteBytes(12, BoolToInt32Bytes(true));
+            smem.WriteBytes(16, BoolToInt32Bytes(true));
             smem.WriteBytes(20, BitConverter.GetBytes(m_Data.GPUTemp));
             smem.WriteBytes(24, BitConverter.GetBytes(m_Data.EnvTemp));
             smem.WriteBytes(28, BitConverter.GetBytes(m_Data.Fan));
@@ -213,11 +213,11 @@ namespace OverlayWrapper
         #region Public methods
 
         /// <summary>
-        ///     Auxiliary format method
+        ///     Converts a bool to the four bytes of an Int32 1 or 0
         /// </summary>
         /// <param name="b">Bool to convert</param>
         /// <returns>Byte sequence</returns>
-        private static byte[] B(bool b) { return BitConverter.GetBytes(b ? 1 : 0); }
+        private static byte[] BoolToInt32Bytes(bool b) { return BitConverter.GetBytes(b ? 1 : 0); }
 
         /// <summary>
         ///     Install overlay
