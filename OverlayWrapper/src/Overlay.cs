@@ -109,7 +109,7 @@ namespace OverlayWrapper
             // a zero handle and the FileMap constructor throws ArgumentException.
             var osd = FileMap.Open("ATITRAY_OSDM");
             // Null becomes empty, and line feeds are removed; carriage returns are kept.
-            string cs = ((m_Data.CustomString ?? "").Replace("\n", ""));
+            string cs = (m_Data.CustomString ?? "").Replace("\n", "");
             // At most 254 characters plus a terminating NUL, so at most 255 bytes land at offsets
             // 96..350. For example, 300 characters become 254 characters plus NUL, 255 bytes in
             // all.
@@ -117,7 +117,7 @@ namespace OverlayWrapper
             cs += "\0";
             // ASCII encoding turns every non-ASCII character into '?'. Each character still takes
             // one byte, so the length limit above holds.
-            osd.WriteBytes(96, Encoding.ASCII.GetBytes(cs.ToCharArray()));
+            osd.WriteBytes(96, Encoding.ASCII.GetBytes(cs));
             osd.Close();
 
             var smem = FileMap.Open("ATITRAY_SMEM");
