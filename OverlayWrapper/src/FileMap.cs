@@ -55,7 +55,7 @@ namespace OverlayWrapper
         #endregion
 
         /// <summary>
-        /// Sets file map
+        /// Creates a named file map
         /// </summary>
         /// <param name="name">Name</param>
         /// <param name="size">Size</param>
@@ -71,7 +71,7 @@ namespace OverlayWrapper
         }
 
         /// <summary>
-        /// Open override
+        /// Opens an existing file map by name
         /// </summary>
         /// <param name="name">Name</param>
         /// <returns>File map</returns>
@@ -169,7 +169,7 @@ namespace OverlayWrapper
             internal static extern uint GetLastError();
 
             /// <summary>
-            /// RtlMoveMemory override
+            /// Copies memory (RtlMoveMemory)
             /// </summary>
             /// <param name="Destination">Destination address</param>
             /// <param name="Source">Source</param>
@@ -186,7 +186,7 @@ namespace OverlayWrapper
             /// <param name="dwMaximumSizeHigh">Size high</param>
             /// <param name="dwMaximumSizeLow">Size low</param>
             /// <param name="lpName">Name</param>
-            /// <returns>File map image</returns>
+            /// <returns>File map handle</returns>
             [DllImport("kernel32.dll", SetLastError = true)]
             internal static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpFileMappingAttributes,
                                                             PageProtection flProtect, uint dwMaximumSizeHigh,
